@@ -335,9 +335,9 @@ namespace OblaTo
                 // the default roots are used.
                 try { roots = File.ReadAllLines(RootsP).Where(x => x.Trim() != "").ToList(); }
                 catch (Exception) { roots = DefaultRoots(); }
-                app.Start(roots, true);
+                app.Load += delegate { app.Start(roots, true); };
                 if (args.Contains("--tray"))
-                { app.WindowState = FormWindowState.Minimized; app.Load += delegate { app.Hide(); }; }
+                { app.WindowState = FormWindowState.Minimized; app.Shown += delegate { app.Hide(); }; }
                 Application.Run(app);
             }
             return 0;

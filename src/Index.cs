@@ -24,7 +24,7 @@ namespace OblaTo {
         public List<string> DirKeys = new List<string>();
     public List<Item>   Items = new List<Item>();
     readonly object lk = new object();
-    readonly Dictionary<string, int> dirId = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+    Dictionary<string, int> dirId = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
     public object Lock { get { return lk; } }
 
@@ -64,18 +64,18 @@ namespace OblaTo {
 
     // 起動時：いちど作る
     public void Build(IEnumerable<string> roots, CancellationToken ct, Action<int> progress) {
-      var all = new List<Item>(); Dirs.Clear(); DirKeys.Clear(); dirId.Clear();
+      var all = new List<Item>(); var nx = new Index();
       var q = new Stack<string>(roots.Where(Directory.Exists));
       while (q.Count > 0 && !ct.IsCancellationRequested) {
-        ScanOne(q.Pop(), all, q);
+        nx.ScanOne(q.Pop(), all, q);
         // The count grows by one folder at a time, so testing for a remainder below 50 fires near
         // each multiple of 5000 instead of needing an exact hit; for example 10,012 gives 12 and
         // reports.
         if (progress != null && all.Count % 5000 < 50) progress(all.Count);
       }
-      // Only the finished list is swapped in under the lock, so searches keep seeing the old list
-      // until the build ends.
-      lock (lk) Items = all;
+      // Only the finished list and its folders are swapped in under the lock, so searches keep seeing
+      // the old list until the build ends.
+      lock (lk) { Dirs = nx.Dirs; DirKeys = nx.DirKeys; dirId = nx.dirId; Items = all; }
     }
 
     // 見張りが呼ぶ：その場所一つだけやり直す
