@@ -95,7 +95,7 @@ namespace OblaTo.Tests {
     [Fact]
     public void Job03_StartFromTheSavedIndexSearchesItWhileTheRebuildRuns() {
       var root = Tree("old.txt");
-      var a = Started(root);
+      Started(root);  // leaves the saved index behind
       File.Delete(Path.Combine(root, "old.txt"));
       var b = new App(); b.Show();
       // Holding the index lock keeps the rebuild from swapping its list in meanwhile.
