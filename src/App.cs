@@ -293,8 +293,8 @@ namespace OblaTo
             m.Items.Add("探す場所…", null, delegate { ShowFind(); EditRoots(); });
             m.Items.Add("一覧を作り直す", null, delegate { Start(Roots, false); });
             m.Items.Add(new ToolStripSeparator());
-            // The check state is read once, when the menu is built.
-            m.Items.Add(new ToolStripMenuItem("Windows の起動時に動かす", null, delegate { Startup(!File.Exists(Lnk())); }) { Checked = File.Exists(Lnk()) });
+            // The check state follows the shortcut: read when the menu is built and again after each toggle.
+            m.Items.Add(new ToolStripMenuItem("Windows の起動時に動かす", null, delegate(object s, EventArgs ev) { Startup(!File.Exists(Lnk())); ((ToolStripMenuItem)s).Checked = File.Exists(Lnk()); }) { Checked = File.Exists(Lnk()) });
             m.Items.Add("終わる", null, delegate { tray.Visible = false; Application.Exit(); });
             tray.ContextMenuStrip = m;
         }

@@ -65,6 +65,8 @@ namespace OblaTo {
     // 起動時：いちど作る
     public void Build(IEnumerable<string> roots, CancellationToken ct, Action<int> progress) {
       var all = new List<Item>(); var nx = new Index();
+      // The new list starts from the old folder numbers, so rows already on screen keep their folders.
+      lock (lk) { nx.Dirs.AddRange(Dirs); nx.DirKeys.AddRange(DirKeys); nx.dirId = new Dictionary<string, int>(dirId, dirId.Comparer); }
       var q = new Stack<string>(roots.Where(Directory.Exists));
       while (q.Count > 0 && !ct.IsCancellationRequested) {
         nx.ScanOne(q.Pop(), all, q);

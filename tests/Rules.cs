@@ -103,14 +103,15 @@ namespace OblaTo.Tests {
     [Fact]
     public void Build_KeepsTheOldListSearchableWithItsFoldersUntilTheSwap() {
       var root = Jobs.Tree("a/needle.txt", "b/c/other.txt");
-      var idx = new Index(); idx.Build(new[] { root }, CancellationToken.None, null);
-      var q = Logic.Parse("needle", Now); int seen = 0;
+      var idx = new Index(); idx.Build(new[] { root, Jobs.Tree("x/y/") }, CancellationToken.None, null);
+      var q = Logic.Parse("needle", Now); int seen = 0; var shown = idx.Find(q, 10).Single();
       // Progress runs on the build's own thread, in the middle of the walk.
       idx.Build(new[] { root }, CancellationToken.None, n => {
         Assert.Equal(Path.Combine(root, "a", "needle.txt"), idx.FullPath(idx.Find(q, 10).Single())); seen++;
       });
       Assert.NotEqual(0, seen);
       Assert.Equal(Path.Combine(root, "a", "needle.txt"), idx.FullPath(idx.Find(q, 10).Single()));
+      Assert.Equal(Path.Combine(root, "a", "needle.txt"), idx.FullPath(shown));
     }
   }
 }
