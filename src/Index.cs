@@ -21,7 +21,7 @@ namespace OblaTo {
   // ファイルの一覧。スキャンも検索もここでやる。
   public class Index {
     public List<string> Dirs = new List<string>();
-        public List<string> DirKeys = new List<string>();
+    public List<string> DirKeys = new List<string>();
     public List<Item>   Items = new List<Item>();
     readonly object lk = new object();
     Dictionary<string, int> dirId = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
