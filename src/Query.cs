@@ -59,9 +59,9 @@ namespace OblaTo {
           var d = low.Substring(5);
           // An unknown date word sets Since back to null, so a later bad date: cancels an earlier
           // good one.
-          q.Since = d == "today" || d == "今日" ? (DateTime?)now.Date
-                  : d == "week" || d == "今週" ? (DateTime?)now.Date.AddDays(-7)
-                  : d == "month" || d == "今月" ? (DateTime?)now.Date.AddDays(-31)
+          q.Since = d == "today" || d == "今日" ? now.Date
+                  : d == "week" || d == "今週" ? now.Date.AddDays(-7)
+                  : d == "month" || d == "今月" ? now.Date.AddDays(-31)
                   : d == "year" ? (DateTime?)now.Date.AddDays(-365)
                   : null;
         } else if (low == "folder:" || low == "フォルダ:") {
