@@ -53,7 +53,7 @@ namespace OblaTo
                 GC.Collect();
                 // Passing -1 for both sizes asks the OS to trim the working set. Failures are
                 // ignored because this step is optional.
-                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle,
+                SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle,
                     new IntPtr(-1), new IntPtr(-1));
             }
             catch (Exception) { }
@@ -218,7 +218,7 @@ namespace OblaTo
                 {
                     // Only the parent folder is marked dirty, so a rename or delete is picked up
                     // by rescanning that one folder rather than the whole tree.
-                    var d = System.IO.Path.GetDirectoryName(e.FullPath);
+                    var d = Path.GetDirectoryName(e.FullPath);
                     lock (dirty) dirty.Add(d);
                     // Each event restarts the 1.2 second timer, so a burst of changes ends in a
                     // single rescan, started 1.2 s after the last event. The restart is marshalled
@@ -262,10 +262,9 @@ namespace OblaTo
         }
         public static List<string> DefaultRoots()
         {
-            var rs = new[] { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) }
-                .Concat(System.IO.DriveInfo.GetDrives().Where(d => d.DriveType == System.IO.DriveType.Fixed
+            return new[] { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) }
+                .Concat(DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed
                     && d.IsReady && !d.Name.StartsWith("C", StringComparison.OrdinalIgnoreCase)).Select(d => d.Name)).ToList();
-            return rs;
         }
 
         protected override void WndProc(ref Message m)
